@@ -151,6 +151,239 @@ namespace WebControlLib
     }
 
     ///////////////////////////////////////////////////////////////////////////
+    // Controller
+    ///////////////////////////////////////////////////////////////////////////
+    [ComVisible(true)]
+    public class Controller
+    {
+        private const string SETTINGS_FILE_NAME = "Settings.xml";
+        private const string LOG_FILE_NAME = "PelmeZaUFTAddin.log";
+        private const string ROOT_OBJECT_TYPE = "Root";
+        private const string EXIST_METHOD = "Exist";
+        private const string RUN_COMMAND_FUNCTION = "runCommand";
+
+        public SettingsManager SettingsManager;
+        public Logger Logger;
+        public IAut IAut;
+        public TestObject RootTestObject;
+        public TestObject CurrentTestObject;
+        public Type userFunctionsType;
+        public object WebApp; // the web app page's script window; commands go to its runCommand function
+        public bool IsAsyncCallRunning = false;
+        public bool ReadyToRun = false;
+        public bool IsExistsMethod = false;
+
+        // The outcome of the last command
+        public object ReturnValue;
+        public bool ReturnSuccess;
+        public uint LastStatus;
+        public string LastErrorMessage;
+        public string LastImageUrl;
+        public System.Drawing.Rectangle LastImageRect;
+        public string LastFunctionPath;
+        public string LastReportDetails;
+        public long ElapsedTimer, SystemTimer, DeviceTimer, UxTimer;
+
+        private System.Windows.Forms.WebBrowser browser;
+
+        /// <summary>
+        /// Controller constructor: loads the settings, opens the log and the web app window
+        /// </summary>
+        /// <param name="aut">the UFT host</param>
+        public Controller(IAut aut)
+        {
+            IAut = aut;
+            string assemblyDir = Path.GetDirectoryName(new Uri(typeof(Controller).Assembly.CodeBase).LocalPath);
+            SettingsManager = new SettingsManager(Path.Combine(assemblyDir, SETTINGS_FILE_NAME));
+            bool logEnabled = SettingsManager.Log != null ? SettingsManager.Log.Enabled : Settings.LogSettings.EnabledDefaultValue;
+            Logger = new Logger(Path.Combine(Path.GetTempPath(), LOG_FILE_NAME), logEnabled);
+            Log("Add-in " + VersionInfo.BuildVersion + " started");
+            RootTestObject = new TestObject(ROOT_OBJECT_TYPE, "", this);
+
+            browser = new System.Windows.Forms.WebBrowser();
+            browser.Dock = DockStyle.Fill;
+            browser.ObjectForScripting = new ScriptFunctions(this);
+            browser.DocumentCompleted += delegate { WebApp = browser.Document.Window.DomWindow; };
+            Form form = new Form();
+            form.Text = "PelmeZa";
+            form.Controls.Add(browser);
+            form.Show();
+            browser.Navigate(GetHomePageUrl());
+        }
+
+        public void Log(string message)
+        {
+            Logger.Log(message);
+        }
+
+        public string GetHomePageUrl()
+        {
+            Settings.CloudSettings cloud = SettingsManager.Cloud;
+            string page = string.IsNullOrEmpty(cloud.Page) ? Settings.CloudSettings.PageDefaultValue : cloud.Page;
+            return (cloud.UseHttps ? "https://" : "http://") + cloud.CloudName + "/" + page;
+        }
+
+        public int HttpRequestMaxRetries
+        {
+            get
+            {
+                return SettingsManager.General != null ? SettingsManager.General.HttpRequestMaxRetries : Settings.GeneralSettings.HttpRequestMaxRetriesDefaultValue;
+            }
+        }
+
+        /// <summary>
+        /// Logs the web app's script errors instead of showing them
+        /// </summary>
+        public void SetHtmlErrorHandler()
+        {
+            if (browser.Document != null)
+            {
+                browser.Document.Window.Error += delegate(object sender, HtmlElementErrorEventArgs e)
+                {
+                    Log("Web app script error: " + e.Description + " at " + e.Url + ":" + e.LineNumber);
+                    e.Handled = true;
+                };
+            }
+        }
+
+        public void SetSuccess(bool success)
+        {
+            ReturnSuccess = success;
+        }
+
+        public void SetErrorMessage(string message)
+        {
+            LastErrorMessage = message;
+            Log("Error: " + message);
+        }
+
+        public void SetLastImageRect(int top, int bottom, int left, int right)
+        {
+            LastImageRect = System.Drawing.Rectangle.FromLTRB(left, top, right, bottom);
+        }
+
+        public void SetTimers(long elapsed, long system, long device, long ux)
+        {
+            ElapsedTimer = elapsed;
+            SystemTimer = system;
+            DeviceTimer = device;
+            UxTimer = ux;
+        }
+
+        /// <summary>
+        /// Returns the wrapper that takes the late-bound calls on a test object
+        /// </summary>
+        /// <param name="testObject">test object</param>
+        /// <returns>the wrapper of the test object's type</returns>
+        public DispatchWrapper GetWrapper(TestObject testObject)
+        {
+            DispatchWrapper wrapper;
+            switch (testObject.GetObjectType())
+            {
+                case "Applications":
+                    wrapper = new Applications();
+                    break;
+                case "Checkpoints":
+                    wrapper = new Checkpoints();
+                    break;
+                case "WebBrowser":
+                    wrapper = new WebBrowser();
+                    break;
+                case "UserFunctions":
+                    wrapper = (DispatchWrapper)Activator.CreateInstance(userFunctionsType);
+                    break;
+                default:
+                    wrapper = new DispatchWrapper();
+                    break;
+            }
+            wrapper.controller = this;
+            wrapper.testObject = testObject;
+            return wrapper;
+        }
+
+        /// <summary>
+        /// Runs a command on a test object in the web app and waits for its end
+        /// </summary>
+        /// <param name="testObject">test object</param>
+        /// <param name="method">method name</param>
+        /// <param name="args">method arguments</param>
+        /// <param name="argNames">argument names, or null</param>
+        /// <param name="prepare">find the test object before the command</param>
+        /// <returns>the command's return value</returns>
+        public object RunCommand(TestObject testObject, string method, object[] args, string[] argNames, bool prepare)
+        {
+            Log("RunCommand " + testObject.GetObjectType() + "(" + testObject.Name + ")." + method + " (" + Utils.GetArgs(argNames, args) + ")");
+            object result = runCommand(testObject, method, args, argNames, prepare);
+            if (prepare && testObject.isStaleElement())
+            {
+                Log("Stale element, running again without cache");
+                testObject.setForceNoCache();
+                result = runCommand(testObject, method, args, argNames, prepare);
+            }
+            return result;
+        }
+
+        private object runCommand(TestObject testObject, string method, object[] args, string[] argNames, bool prepare)
+        {
+            ClearLastResult();
+            if (WebApp == null || !ReadyToRun)
+            {
+                SetErrorMessage("The web app is not ready to run commands");
+                return null;
+            }
+            IEnumerator<Property> properties = null;
+            if (prepare)
+            {
+                IsExistsMethod = (method == EXIST_METHOD);
+                properties = testObject.prepareForCommand(args);
+                if (!testObject.ValidateFound())
+                {
+                    ClearLastResult();
+                    if (IsExistsMethod)
+                    {
+                        ReturnValue = false;
+                        ReturnSuccess = true;
+                    }
+                    else
+                    {
+                        SetErrorMessage("Object not found: " + testObject.GetObjectType() + "(" + testObject.Name + ")");
+                    }
+                    return ReturnValue;
+                }
+                ClearLastResult();
+            }
+
+            Dictionary<string, object> command = new Dictionary<string, object>();
+            command["objects"] = testObject.GetObjectsForRun(properties);
+            command["method"] = method;
+            command["args"] = args;
+            command["argNames"] = argNames;
+            string json = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(command);
+
+            CurrentTestObject = testObject;
+            IsAsyncCallRunning = true;
+            WebApp.GetType().InvokeMember(RUN_COMMAND_FUNCTION, BindingFlags.InvokeMethod, null, WebApp, new object[] { json });
+            while (IsAsyncCallRunning)
+            {
+                Application.DoEvents();
+            }
+            return ReturnValue;
+        }
+
+        private void ClearLastResult()
+        {
+            ReturnValue = null;
+            ReturnSuccess = false;
+            LastErrorMessage = null;
+            LastImageUrl = null;
+            LastImageRect = System.Drawing.Rectangle.Empty;
+            LastFunctionPath = null;
+            LastReportDetails = null;
+            SetTimers(0, 0, 0, 0);
+        }
+    }
+
+    ///////////////////////////////////////////////////////////////////////////
     // ScriptFunctions
     ///////////////////////////////////////////////////////////////////////////
     [ComVisible(true)]
@@ -473,6 +706,172 @@ namespace WebControlLib
             return controller.HttpRequestMaxRetries;
         }
 
+    }
+
+    ///////////////////////////////////////////////////////////////////////////
+    // TestObject
+    ///////////////////////////////////////////////////////////////////////////
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    [ComVisible(true)]
+    public class TestObject
+    {
+        public const string M_WEB_ELEMENT_OBJECT_TYPE = "WebElement";
+
+        public Controller Controller;
+        public TestObject Parent = null;
+        public string Name;
+        public List<Property> Properties = new List<Property>();
+        public List<TestObject> Children = new List<TestObject>();
+        public TestObjectFinder childFinder = null;
+        private string type;
+        private List<Property> childMatchProperties = new List<Property>(); // the finder's properties that find an existing child
+
+        public TestObject(string type, string name, Controller controller)
+        {
+            this.type = type;
+            Name = name;
+            Controller = controller;
+        }
+
+        public string GetObjectType()
+        {
+            return type;
+        }
+
+        /// <summary>
+        /// Starts the description of a child
+        /// </summary>
+        /// <param name="type">child type</param>
+        /// <param name="name">child name</param>
+        public void InitFindChild(string type, string name)
+        {
+            childFinder = new TestObjectFinder(type, name, Controller);
+            childMatchProperties = new List<Property>();
+        }
+
+        /// <summary>
+        /// Adds a property to the description of a child
+        /// </summary>
+        /// <param name="name">property name</param>
+        /// <param name="value">property value</param>
+        /// <param name="match">the property takes part in finding an existing child</param>
+        public void FindChildProperty(string name, string value, bool match)
+        {
+            childFinder.AddProperty(name, value);
+            if (match)
+            {
+                childMatchProperties.Add(new Property(name, value));
+            }
+        }
+
+        /// <summary>
+        /// Returns the existing child that matches the description, else a new one
+        /// </summary>
+        public object FindChild()
+        {
+            foreach (TestObject child in Children)
+            {
+                if (child.type == childFinder.Type && child.Name == childFinder.Name
+                    && childMatchProperties.TrueForAll(p => child.Properties.Exists(c => c.Name == p.Name && c.Value == p.Value)))
+                {
+                    return child;
+                }
+            }
+            return CreateChild();
+        }
+
+        public TestObject CreateChild()
+        {
+            TestObject child;
+            if (childFinder.Type == M_WEB_ELEMENT_OBJECT_TYPE)
+            {
+                child = new WebElementTestObject(childFinder.Type, childFinder.Name, Controller);
+            }
+            else
+            {
+                child = new TestObject(childFinder.Type, childFinder.Name, Controller);
+            }
+            child.Parent = this;
+            child.Properties = new List<Property>(childFinder.Properties);
+            Children.Add(child);
+            return child;
+        }
+
+        public void ClearChildren()
+        {
+            Children.Clear();
+        }
+
+        protected void RemoveProperty(List<Property> properties, string name)
+        {
+            properties.RemoveAll(p => p.Name == name);
+        }
+
+        /// <summary>
+        /// The objects of a command, from the top of the tree down to this test object
+        /// </summary>
+        /// <param name="preparedProperties">this test object's prepared properties, or null</param>
+        internal List<Dictionary<string, object>> GetObjectsForRun(IEnumerator<Property> preparedProperties)
+        {
+            List<Dictionary<string, object>> objects = new List<Dictionary<string, object>>();
+            for (TestObject testObject = this; testObject != null && testObject.Parent != null; testObject = testObject.getParentForRun())
+            {
+                IEnumerator<Property> properties = (testObject == this && preparedProperties != null) ? preparedProperties : testObject.getPropertiesForCommand();
+                List<Property> list = new List<Property>();
+                while (properties.MoveNext())
+                {
+                    list.Add(properties.Current);
+                }
+                Dictionary<string, object> obj = new Dictionary<string, object>();
+                obj["type"] = testObject.type;
+                obj["name"] = testObject.Name;
+                obj["properties"] = list;
+                objects.Insert(0, obj);
+            }
+            return objects;
+        }
+
+        public virtual IEnumerator<Property> prepareForCommand(object[] vars)
+        {
+            return null; // nothing to prepare
+        }
+
+        protected virtual IEnumerator<Property> getPropertiesForCommand()
+        {
+            return Properties.GetEnumerator();
+        }
+
+        public virtual void findChildren()
+        {
+        }
+
+        public virtual TestObject getParentForRun()
+        {
+            return Parent;
+        }
+
+        public virtual bool ValidateFound()
+        {
+            return true;
+        }
+
+        public virtual bool isCachedUsed()
+        {
+            return false;
+        }
+
+        public virtual bool isStaleElement()
+        {
+            return false;
+        }
+
+        public virtual void setStaleElement(bool isStale)
+        {
+        }
+
+        public virtual void setForceNoCache()
+        {
+        }
     }
 
     ///////////////////////////////////////////////////////////////////////////

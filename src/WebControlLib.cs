@@ -116,6 +116,94 @@ namespace WebControlLib
         }
     }
 
+    /// <summary>
+    /// Takes the late-bound calls on a test object and runs them as web app commands.
+    /// The subclasses' methods only give the type information.
+    /// </summary>
+    [ComVisible(true)]
+    public class DispatchWrapper : IReflect
+    {
+        internal Controller controller;
+        internal TestObject testObject;
+
+        public DispatchWrapper()
+        {
+        }
+
+        /// <summary>
+        /// The step's status for the host: 0 pass, 1 fail
+        /// </summary>
+        protected virtual uint GetStatus(object returnValue)
+        {
+            return controller.ReturnSuccess ? 0u : 1u;
+        }
+
+        object IReflect.InvokeMember(string name, BindingFlags invokeAttr, Binder binder, object target, object[] args, ParameterModifier[] modifiers, System.Globalization.CultureInfo culture, string[] namedParameters)
+        {
+            object value = controller.RunCommand(testObject, name, args, namedParameters, true);
+            controller.LastStatus = GetStatus(value);
+            return value;
+        }
+
+        MethodInfo IReflect.GetMethod(string name, BindingFlags bindingAttr, Binder binder, Type[] types, ParameterModifier[] modifiers)
+        {
+            return GetType().GetMethod(name, bindingAttr, binder, types, modifiers);
+        }
+
+        MethodInfo IReflect.GetMethod(string name, BindingFlags bindingAttr)
+        {
+            return GetType().GetMethod(name, bindingAttr);
+        }
+
+        MethodInfo[] IReflect.GetMethods(BindingFlags bindingAttr)
+        {
+            return GetType().GetMethods(bindingAttr);
+        }
+
+        FieldInfo IReflect.GetField(string name, BindingFlags bindingAttr)
+        {
+            return GetType().GetField(name, bindingAttr);
+        }
+
+        FieldInfo[] IReflect.GetFields(BindingFlags bindingAttr)
+        {
+            return GetType().GetFields(bindingAttr);
+        }
+
+        PropertyInfo IReflect.GetProperty(string name, BindingFlags bindingAttr)
+        {
+            return GetType().GetProperty(name, bindingAttr);
+        }
+
+        PropertyInfo IReflect.GetProperty(string name, BindingFlags bindingAttr, Binder binder, Type returnType, Type[] types, ParameterModifier[] modifiers)
+        {
+            return GetType().GetProperty(name, bindingAttr, binder, returnType, types, modifiers);
+        }
+
+        PropertyInfo[] IReflect.GetProperties(BindingFlags bindingAttr)
+        {
+            return GetType().GetProperties(bindingAttr);
+        }
+
+        MemberInfo[] IReflect.GetMember(string name, BindingFlags bindingAttr)
+        {
+            return GetType().GetMember(name, bindingAttr);
+        }
+
+        MemberInfo[] IReflect.GetMembers(BindingFlags bindingAttr)
+        {
+            return GetType().GetMembers(bindingAttr);
+        }
+
+        Type IReflect.UnderlyingSystemType
+        {
+            get
+            {
+                return GetType();
+            }
+        }
+    } //class DispatchWrapper
+
     [ClassInterface(ClassInterfaceType.AutoDual)]
     [ComVisible(true)]
     public class Applications : DispatchWrapper
@@ -271,6 +359,51 @@ namespace WebControlLib
             Properties.Add(new Property(name, value));
         }
     }
+
+    /// <summary>
+    /// The add-in log, a file in the temp folder
+    /// </summary>
+    public class Logger
+    {
+        public readonly string FilePath;
+        private bool enabled;
+
+        public Logger(string filePath, bool enabled)
+        {
+            FilePath = filePath;
+            this.enabled = enabled;
+        }
+
+        public void Log(string message)
+        {
+            if (enabled)
+            {
+                File.AppendAllText(FilePath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message + Environment.NewLine);
+            }
+        }
+    } //class Logger
+
+    public class Utils
+    {
+        /// <summary>
+        /// Method arguments as text for the log
+        /// </summary>
+        /// <param name="names">argument names, or null</param>
+        /// <param name="args">arguments, or null</param>
+        public static string GetArgs(string[] names, object[] args)
+        {
+            if (args == null)
+            {
+                return "";
+            }
+            List<string> list = new List<string>();
+            for (int i = 0; i < args.Length; i++)
+            {
+                list.Add((names != null && i < names.Length ? names[i] + "=" : "") + args[i]);
+            }
+            return string.Join(", ", list);
+        }
+    } //class Utils
 
     class VersionInfo
     {

@@ -1,0 +1,248 @@
+// Stand-in for the PelmeZa cloud web app page (quickTest.jsp): a server that commands cloud
+// devices, shown in a browser engine that these machines lack. This class plays the page's
+// script. Its runCommand(json) carries the command out on its own devices and on local XHTML
+// pages, and answers through window.external (a ScriptFunctions on the same controller), as
+// the page does, ending with AsyncCallEnded.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Web.Script.Serialization;
+using System.Xml;
+using WebControlLib;
+
+namespace PelmeZaWebApp
+{
+    public class QuickTestPage
+    {
+        public const int VERSION = 45;                 // this web app's version
+        public const int REQUIRED_ADDIN_VERSION = 50;  // the oldest add-in it works with
+
+        private class Device
+        {
+            public HashSet<string> Installed = new HashSet<string>();
+            public HashSet<string> Running = new HashSet<string>();
+            public string Foreground;
+            public string Activity;
+        }
+
+        private class Result
+        {
+            public string Code = "success";
+            public object Value;
+            public string Details;
+        }
+
+        private readonly ScriptFunctions external;
+        private readonly string pageDir;
+        private readonly Dictionary<string, Device> devices = new Dictionary<string, Device>();
+        private XmlDocument page;
+        private string pageUrl;
+        private string homePageUrl;
+        private int step;
+
+        /// <param name="controller">the add-in whose window.external the page calls</param>
+        /// <param name="pageDir">folder of relative page paths</param>
+        public QuickTestPage(Controller controller, string pageDir)
+        {
+            external = new ScriptFunctions(controller);
+            this.pageDir = pageDir;
+        }
+
+        /// <summary>
+        /// The page's start; false when the add-in's version does not fit
+        /// </summary>
+        public bool Load()
+        {
+            if (!external.CheckVersionCompatibility(VERSION, REQUIRED_ADDIN_VERSION))
+            {
+                external.Log("Web app " + VERSION + " does not work with this add-in");
+                return false;
+            }
+            homePageUrl = external.GetHomePageUrl();
+            external.Log("Web app " + VERSION + " loaded from " + homePageUrl + ", HTTP retries: " + external.GetHttpRequestMaxRetries());
+            external.ReadyToRun();
+            return true;
+        }
+
+        /// <summary>
+        /// Runs a command of the add-in and answers through window.external
+        /// </summary>
+        public void runCommand(string json)
+        {
+            Stopwatch elapsed = Stopwatch.StartNew();
+            Dictionary<string, object> command = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json);
+            List<Dictionary<string, object>> objects = ((object[])command["objects"]).Cast<Dictionary<string, object>>().ToList();
+            string method = (string)command["method"];
+            object[] args = (object[])command["args"] ?? new object[0];
+            step++;
+            Stopwatch device = Stopwatch.StartNew();
+            Result result = new Result();
+            try
+            {
+                result = Execute(objects, method, args);
+            }
+            catch (Exception e)
+            {
+                result.Code = "fail";
+                external.SetErrorMessage(method + " failed: " + (e is IndexOutOfRangeException ? "wrong number of arguments" : e.Message));
+            }
+            device.Stop();
+            external.SetResultCode(result.Code);
+            string type = result.Value is bool ? "Boolean" : result.Value is int ? "Integer" : result.Value is string ? "String" : "";
+            external.SetReturnValue(Convert.ToString(result.Value), type);
+            external.SetReportDetails(result.Details);
+            external.SetImage(homePageUrl.Substring(0, homePageUrl.LastIndexOf('/')) + "/screenshots/" + objects[0]["name"] + "/" + step + ".png");
+            external.SetTimers(elapsed.ElapsedMilliseconds, elapsed.ElapsedMilliseconds - device.ElapsedMilliseconds, device.ElapsedMilliseconds, device.ElapsedMilliseconds);
+            external.AsyncCallEnded();
+        }
+
+        private Result Execute(List<Dictionary<string, object>> objects, string method, object[] args)
+        {
+            string type = (string)objects[objects.Count - 1]["type"];
+            switch (type)
+            {
+                case "Applications":
+                    return RunApplications(GetDevice(objects), method, args);
+                case "WebBrowser":
+                    return RunBrowser(method, args);
+                case "Checkpoints":
+                    return RunCheckpoint(method, args);
+                default:
+                    throw new InvalidOperationException("no " + type + " objects here");
+            }
+        }
+
+        private Device GetDevice(List<Dictionary<string, object>> objects)
+        {
+            if ((string)objects[0]["type"] != "Device")
+            {
+                throw new InvalidOperationException("no device named");
+            }
+            string name = (string)objects[0]["name"];
+            if (!devices.ContainsKey(name))
+            {
+                devices[name] = new Device();
+            }
+            return devices[name];
+        }
+
+        private static void Require(bool condition, string message)
+        {
+            if (!condition)
+            {
+                throw new InvalidOperationException(message);
+            }
+        }
+
+        private Result RunApplications(Device device, string method, object[] args)
+        {
+            Result result = new Result();
+            string app = args.Length > 0 ? Path.GetFileNameWithoutExtension((string)args[0]) : null;
+            switch (method)
+            {
+                case "Install":
+                    device.Installed.Add(app);
+                    result.Details = "Installed " + args[0] + " as " + app + (args.Length > 1 ? " (instrument: " + args[1] + ")" : "");
+                    break;
+                case "Uninstall":
+                    Require(device.Installed.Remove(app), app + " is not installed");
+                    device.Running.Remove(app);
+                    result.Details = "Uninstalled " + app;
+                    break;
+                case "Start":
+                case "StartActivity":
+                    Require(device.Installed.Contains(app), app + " is not installed");
+                    device.Running.Add(app);
+                    device.Foreground = app;
+                    device.Activity = method == "Start" ? app + "/.Main" : app + "/" + args[1];
+                    result.Details = "Started " + device.Activity;
+                    break;
+                case "Close":
+                    Require(device.Running.Remove(app), app + " is not running");
+                    device.Foreground = device.Foreground == app ? null : device.Foreground;
+                    result.Details = "Closed " + app;
+                    break;
+                case "Clean":
+                    Require(device.Installed.Contains(app), app + " is not installed");
+                    result.Details = "Cleaned the data of " + app;
+                    break;
+                case "Cleanup":
+                    result.Details = "Removed " + device.Installed.Count + " apps: " + string.Join(", ", device.Installed);
+                    device.Installed.Clear();
+                    device.Running.Clear();
+                    device.Foreground = null;
+                    break;
+                case "SyncActivity":
+                    Require(device.Foreground != null, "no app in the foreground");
+                    result.Details = "In activity " + device.Activity;
+                    break;
+                case "OpenNotifications":
+                    result.Details = "Opened the notifications";
+                    break;
+                case "RunInBackground":
+                    Require(device.Foreground != null, "no app in the foreground");
+                    result.Details = "Sent " + device.Foreground + " to the background";
+                    device.Foreground = null;
+                    break;
+                default:
+                    throw new InvalidOperationException("no method " + method);
+            }
+            result.Details += "; running: " + string.Join(", ", device.Running);
+            return result;
+        }
+
+        private Result RunBrowser(string method, object[] args)
+        {
+            Result result = new Result();
+            page = new XmlDocument();
+            switch (method)
+            {
+                case "Open":
+                    page.LoadXml("<html><body/></html>");
+                    pageUrl = "about:blank";
+                    break;
+                case "Goto":
+                    string path = Path.Combine(pageDir, (string)args[0]);
+                    Require(File.Exists(path), "no page " + args[0]);
+                    XmlTextReader reader = new XmlTextReader(path);
+                    reader.Namespaces = false; // XPath on XHTML without a namespace manager
+                    reader.DtdProcessing = DtdProcessing.Ignore;
+                    page.Load(reader);
+                    reader.Close();
+                    pageUrl = (string)args[0];
+                    break;
+                default:
+                    throw new InvalidOperationException("no method " + method);
+            }
+            result.Details = "Browser at " + pageUrl;
+            return result;
+        }
+
+        private Result RunCheckpoint(string method, object[] args)
+        {
+            Require(page != null, "no page is open");
+            string content = (string)args[0];
+            Result result = new Result();
+            switch (method)
+            {
+                case "TextCheckpoint":
+                    result.Value = Normalize(page.DocumentElement.InnerText).Contains(content);
+                    break;
+                case "ImageCheckpoint":
+                    result.Value = page.SelectNodes("//img").Cast<XmlElement>().Any(img => img.GetAttribute("src").Contains(content) || img.GetAttribute("alt").Contains(content));
+                    break;
+                default:
+                    throw new InvalidOperationException("no method " + method);
+            }
+            result.Details = method + " '" + content + "' on " + pageUrl + ": " + ((bool)result.Value ? "found" : "not found");
+            return result;
+        }
+
+        private static string Normalize(string text)
+        {
+            return string.Join(" ", text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+        }
+    }
+}

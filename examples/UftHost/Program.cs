@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using PelmeZaAUTInterop;
 using PelmeZaWebApp;
 using WebControlLib;
@@ -15,12 +16,10 @@ namespace UftHost
 {
     class Program : IAut
     {
-        private class TestObjectDescription
-        {
-            public string Type;
-            public string Name;
-            public List<Property> Properties = new List<Property>();
-        }
+        // Type("name", "property:=value", ...).
+        private static readonly Regex objectPattern = new Regex(@"^(\w+)\(((?:""(?:[^""]|"""")*""|[^""()])*)\)\.");
+        // "text" with "" for a quote, an integer, True or False
+        private static readonly Regex literalPattern = new Regex(@"""((?:[^""]|"""")*)""|(-?\d+)|True|False");
 
         private bool recording;
 
@@ -49,27 +48,53 @@ namespace UftHost
                     continue;
                 }
                 Console.WriteLine(line);
-                int pos = 0;
-                List<TestObjectDescription> objects = ParseObjects(line, ref pos);
-                string method = ReadName(line, ref pos);
-                object[] callArgs = ParseArgs(line, ref pos);
                 TestObject testObject = controller.RootTestObject;
-                foreach (TestObjectDescription description in objects)
+                for (Match match = objectPattern.Match(line); match.Success; match = objectPattern.Match(line))
                 {
-                    testObject.InitFindChild(description.Type, description.Name);
-                    description.Properties.ForEach(p => testObject.FindChildProperty(p.Name, p.Value, true));
+                    object[] description = Literals(match.Groups[2].Value);
+                    testObject.InitFindChild(match.Groups[1].Value, (string)description[0]);
+                    foreach (string[] property in Properties(description.Skip(1)))
+                    {
+                        testObject.FindChildProperty(property[0], property[1], true);
+                    }
                     testObject = (TestObject)testObject.FindChild();
+                    line = line.Substring(match.Length);
+                }
+                string method = Regex.Match(line, @"^\w+").Value;
+                object[] callArgs = Literals(line.Substring(method.Length));
+                if (method == "ChildObjects")
+                {
+                    testObject.InitFindChild(TestObject.M_WEB_ELEMENT_OBJECT_TYPE, "");
+                    foreach (string[] property in Properties(callArgs))
+                    {
+                        testObject.FindChildProperty(property[0], property[1], true);
+                    }
+                    testObject.findChildren();
+                    Console.WriteLine("  children: " + testObject.Children.Count);
+                    testObject.Children.ForEach(child => Run(controller, child, "GetText", new object[0]));
+                    continue;
                 }
                 Run(controller, testObject, method, callArgs);
             }
             return 0;
         }
 
+        private static object[] Literals(string text)
+        {
+            return literalPattern.Matches(text).Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value.Replace("\"\"", "\"")
+                : m.Groups[2].Success ? (object)int.Parse(m.Value) : bool.Parse(m.Value)).ToArray();
+        }
+
+        private static IEnumerable<string[]> Properties(IEnumerable<object> descriptions)
+        {
+            return descriptions.Select(d => ((string)d).Split(new[] { ":=" }, 2, StringSplitOptions.None));
+        }
+
         private static void Run(Controller controller, TestObject testObject, string method, object[] args)
         {
             IReflect wrapper = controller.GetWrapper(testObject);
             object value = wrapper.InvokeMember(method, BindingFlags.InvokeMethod, null, wrapper, args, null, null, null);
-            Console.WriteLine("  value: " + Format(value) + "  status: " + (controller.LastStatus == 0 ? "Pass" : "Fail"));
+            Console.WriteLine("  value: " + (value is string ? "\"" + value + "\"" : value ?? "(none)") + "  status: " + (controller.LastStatus == 0 ? "Pass" : "Fail"));
             if (controller.LastErrorMessage != null)
             {
                 Console.WriteLine("  error: " + controller.LastErrorMessage);
@@ -83,107 +108,6 @@ namespace UftHost
                 Console.WriteLine("  image: " + controller.LastImageUrl + (controller.LastImageRect.IsEmpty ? "" : " " + controller.LastImageRect));
             }
             Console.WriteLine("  timers (ms): elapsed " + controller.ElapsedTimer + ", system " + controller.SystemTimer + ", device " + controller.DeviceTimer + ", ux " + controller.UxTimer);
-        }
-
-        // Type("name", "property:=value", ...).Type(...)...
-        private static List<TestObjectDescription> ParseObjects(string line, ref int pos)
-        {
-            List<TestObjectDescription> objects = new List<TestObjectDescription>();
-            while (true)
-            {
-                int start = pos;
-                string name = ReadName(line, ref pos);
-                if (pos >= line.Length || line[pos] != '(')
-                {
-                    pos = start;
-                    return objects;
-                }
-                pos++;
-                TestObjectDescription description = new TestObjectDescription();
-                description.Type = name;
-                description.Name = (string)ReadLiteral(line, ref pos);
-                while (Skip(line, ref pos) == ',')
-                {
-                    pos++;
-                    string[] property = ((string)ReadLiteral(line, ref pos)).Split(new[] { ":=" }, 2, StringSplitOptions.None);
-                    description.Properties.Add(new Property(property[0], property[1]));
-                }
-                pos += 2; // ").";
-                objects.Add(description);
-            }
-        }
-
-        // arg, arg, ... or (arg, arg, ...)
-        private static object[] ParseArgs(string line, ref int pos)
-        {
-            List<object> args = new List<object>();
-            string rest = line.Substring(pos).Trim();
-            if (rest.StartsWith("(") && rest.EndsWith(")"))
-            {
-                rest = rest.Substring(1, rest.Length - 2);
-            }
-            pos = 0;
-            while (Skip(rest, ref pos) != '\0')
-            {
-                args.Add(ReadLiteral(rest, ref pos));
-                if (Skip(rest, ref pos) == ',')
-                {
-                    pos++;
-                }
-            }
-            return args.ToArray();
-        }
-
-        private static char Skip(string text, ref int pos)
-        {
-            while (pos < text.Length && text[pos] == ' ')
-            {
-                pos++;
-            }
-            return pos < text.Length ? text[pos] : '\0';
-        }
-
-        private static string ReadName(string line, ref int pos)
-        {
-            Skip(line, ref pos);
-            int start = pos;
-            while (pos < line.Length && (char.IsLetterOrDigit(line[pos]) || line[pos] == '_'))
-            {
-                pos++;
-            }
-            return line.Substring(start, pos - start);
-        }
-
-        // "string" (with "" for a quote), an integer, True or False
-        private static object ReadLiteral(string text, ref int pos)
-        {
-            if (Skip(text, ref pos) == '"')
-            {
-                string value = "";
-                for (pos++; pos < text.Length && !(text[pos] == '"' && (pos + 1 == text.Length || text[pos + 1] != '"')); pos++)
-                {
-                    pos += text[pos] == '"' ? 1 : 0;
-                    value += text[pos];
-                }
-                pos++;
-                return value;
-            }
-            string word = ReadName(text, ref pos);
-            int number;
-            if (int.TryParse(word, out number))
-            {
-                return number;
-            }
-            return bool.Parse(word);
-        }
-
-        private static string Format(object value)
-        {
-            if (value is string)
-            {
-                return "\"" + ((string)value).Replace("\"", "\"\"") + "\"";
-            }
-            return value == null ? "(none)" : value.ToString();
         }
 
         public void CalledFromScript(object testObject, string method, object[] args)

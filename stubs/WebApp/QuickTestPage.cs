@@ -34,9 +34,15 @@ namespace PelmeZaWebApp
             public string Details;
         }
 
+        private class StaleElementException : Exception
+        {
+        }
+
         private readonly ScriptFunctions external;
         private readonly string pageDir;
         private readonly Dictionary<string, Device> devices = new Dictionary<string, Device>();
+        private readonly Dictionary<string, XmlNode> cache = new Dictionary<string, XmlNode>(); // found elements by cacheId
+        private int lastCacheId;
         private XmlDocument page;
         private string pageUrl;
         private string homePageUrl;
@@ -83,6 +89,10 @@ namespace PelmeZaWebApp
             {
                 result = Execute(objects, method, args);
             }
+            catch (StaleElementException)
+            {
+                result.Code = "staleElement";
+            }
             catch (Exception e)
             {
                 result.Code = "fail";
@@ -109,6 +119,8 @@ namespace PelmeZaWebApp
                     return RunBrowser(method, args);
                 case "Checkpoints":
                     return RunCheckpoint(method, args);
+                case "WebElement":
+                    return RunElement(objects, method);
                 default:
                     throw new InvalidOperationException("no " + type + " objects here");
             }
@@ -197,6 +209,7 @@ namespace PelmeZaWebApp
         {
             Result result = new Result();
             page = new XmlDocument();
+            cache.Clear(); // the elements found so far are stale
             switch (method)
             {
                 case "Open":
@@ -238,6 +251,67 @@ namespace PelmeZaWebApp
             }
             result.Details = method + " '" + content + "' on " + pageUrl + ": " + ((bool)result.Value ? "found" : "not found");
             return result;
+        }
+
+        // Each element of the chain is found relative to the one before, or to its root
+        private Result RunElement(List<Dictionary<string, object>> objects, string method)
+        {
+            Require(page != null, "no page is open");
+            List<XmlNode> nodes = new List<XmlNode> { page };
+            Dictionary<string, string> description = null;
+            foreach (Dictionary<string, object> obj in objects.Where(o => (string)o["type"] == "WebElement"))
+            {
+                Require(nodes.Count > 0, "an element above is missing");
+                description = ((object[])obj["properties"]).Cast<Dictionary<string, object>>().GroupBy(p => (string)p["Name"]).ToDictionary(g => g.Key, g => (string)g.Last()["Value"]);
+                XmlNode context = description.ContainsKey("root") ? Select(description["root"], description["root_by"], page)[0] : nodes[0];
+                nodes = Select(description["identifier"], description["by"], context);
+            }
+            Result result = new Result();
+            switch (method)
+            {
+                case "Find":
+                    result.Value = nodes.Count == 0 ? "" : new JavaScriptSerializer().Serialize(nodes.Select(node =>
+                    {
+                        cache["e" + ++lastCacheId] = node;
+                        return new Dictionary<string, string> { { "value", "e" + lastCacheId }, { "by", "cacheId" } };
+                    }));
+                    if (nodes.Count > 0)
+                    {
+                        external.SetWebElementInfo(objects[0]["name"] + "/browser", pageUrl);
+                        external.AddScope("document", 0);
+                    }
+                    break;
+                case "Exist":
+                    result.Value = nodes.Count > 0;
+                    break;
+                case "GetText":
+                    Require(nodes.Count > 0, "no element " + description["identifier"]);
+                    result.Value = Normalize(nodes[0].InnerText);
+                    break;
+                default:
+                    throw new InvalidOperationException("no method " + method);
+            }
+            if (nodes.Count > 0)
+            {
+                int top = 20 * nodes[0].SelectNodes("preceding::*").Count;
+                external.SetImageRect(top, top + 20, 0, 320);
+            }
+            result.Details = method + " " + description["by"] + "=" + description["identifier"] + " on " + pageUrl + ": " + nodes.Count + " found";
+            return result;
+        }
+
+        private List<XmlNode> Select(string identifier, string by, XmlNode context)
+        {
+            if (by == "cacheId")
+            {
+                if (!cache.ContainsKey(identifier))
+                {
+                    throw new StaleElementException();
+                }
+                return new List<XmlNode> { cache[identifier] };
+            }
+            Require(by == "xpath", "no locator " + by);
+            return context.SelectNodes(identifier).Cast<XmlNode>().ToList();
         }
 
         private static string Normalize(string text)

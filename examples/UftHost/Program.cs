@@ -28,13 +28,18 @@ namespace UftHost
         {
             if (args.Length == 0)
             {
-                Console.WriteLine("usage: UftHost.exe SCRIPT");
+                Console.WriteLine("usage: UftHost.exe [--functions FILE] SCRIPT");
                 return 2;
             }
             string script = Path.GetFullPath(args[args.Length - 1]);
             Controller controller = new Controller(new Program());
             QuickTestPage page = new QuickTestPage(controller, Path.GetDirectoryName(script));
             controller.WebApp = page;
+            int option = Array.IndexOf(args, "--functions");
+            if (option >= 0)
+            {
+                page.FunctionsFile = Path.GetFullPath(args[option + 1]);
+            }
             if (!page.Load())
             {
                 Console.WriteLine("The web app did not start");
@@ -106,6 +111,10 @@ namespace UftHost
             if (controller.LastImageUrl != null)
             {
                 Console.WriteLine("  image: " + controller.LastImageUrl + (controller.LastImageRect.IsEmpty ? "" : " " + controller.LastImageRect));
+            }
+            if (controller.LastFunctionPath != null)
+            {
+                Console.WriteLine("  function path: " + controller.LastFunctionPath);
             }
             Console.WriteLine("  timers (ms): elapsed " + controller.ElapsedTimer + ", system " + controller.SystemTimer + ", device " + controller.DeviceTimer + ", ux " + controller.UxTimer);
         }

@@ -38,11 +38,17 @@ namespace PelmeZaWebApp
         {
         }
 
+        /// <summary>
+        /// The file of the user functions the page declares at load
+        /// </summary>
+        public string FunctionsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UserFunctions.txt");
+
         private readonly ScriptFunctions external;
         private readonly string pageDir;
         private readonly Dictionary<string, Device> devices = new Dictionary<string, Device>();
         private readonly Dictionary<string, XmlNode> cache = new Dictionary<string, XmlNode>(); // found elements by cacheId
         private int lastCacheId;
+        private Dictionary<string, string[]> functions; // name, path, arguments
         private XmlDocument page;
         private string pageUrl;
         private string homePageUrl;
@@ -68,6 +74,18 @@ namespace PelmeZaWebApp
             }
             homePageUrl = external.GetHomePageUrl();
             external.Log("Web app " + VERSION + " loaded from " + homePageUrl + ", HTTP retries: " + external.GetHttpRequestMaxRetries());
+            functions = File.ReadAllLines(FunctionsFile).Where(line => line.Trim().Length > 0 && !line.StartsWith("#"))
+                .Select(line => line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)).ToDictionary(function => function[0]);
+            external.InitUserFunctions();
+            foreach (string[] function in functions.Values)
+            {
+                external.AddUserFunction(function[0], function.Length - 2);
+                foreach (string argument in function.Skip(2))
+                {
+                    external.AddUserFunctionArgument(argument.Split(':')[0], argument.Split(':')[1]);
+                }
+            }
+            external.GenerateUserFunctions();
             external.ReadyToRun();
             return true;
         }
@@ -121,6 +139,8 @@ namespace PelmeZaWebApp
                     return RunCheckpoint(method, args);
                 case "WebElement":
                     return RunElement(objects, method);
+                case "UserFunctions":
+                    return RunUserFunction(method, args);
                 default:
                     throw new InvalidOperationException("no " + type + " objects here");
             }
@@ -312,6 +332,17 @@ namespace PelmeZaWebApp
             }
             Require(by == "xpath", "no locator " + by);
             return context.SelectNodes(identifier).Cast<XmlNode>().ToList();
+        }
+
+        private Result RunUserFunction(string method, object[] args)
+        {
+            Require(functions.ContainsKey(method), "no user function " + method);
+            string[] function = functions[method];
+            Require(args.Length == function.Length - 2, method + " takes " + (function.Length - 2) + " arguments");
+            external.SetFunctionPath(function[1]);
+            Result result = new Result();
+            result.Details = method + "(" + string.Join(", ", function.Skip(2).Select((argument, i) => argument.Split(':')[0] + "=" + new JavaScriptSerializer().Serialize(args[i]))) + ")";
+            return result;
         }
 
         private static string Normalize(string text)

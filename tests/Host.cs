@@ -21,6 +21,8 @@ namespace WebControlLib.Tests
         public Controller Controller;
         public QuickTestPage Page;
         public TestObject Device;
+        public bool Recording = false;
+        public List<object[]> Recorded = new List<object[]>(); // test object, method, args; or a line
 
         public Host(bool load = true)
         {
@@ -65,15 +67,17 @@ namespace WebControlLib.Tests
 
         public void CalledFromScript(object testObject, string method, object[] args)
         {
+            Recorded.Add(new object[] { testObject, method, args });
         }
 
         public void RecordLine(string line)
         {
+            Recorded.Add(new object[] { line });
         }
 
         public bool IsRecording()
         {
-            return false;
+            return Recording;
         }
     }
 

@@ -118,12 +118,66 @@ namespace PelmeZaWebApp
             }
             device.Stop();
             external.SetResultCode(result.Code);
-            string type = result.Value is bool ? "Boolean" : result.Value is int ? "Integer" : result.Value is string ? "String" : "";
-            external.SetReturnValue(Convert.ToString(result.Value), type);
+            external.SetReturnValue(Convert.ToString(result.Value), TypeName(result.Value));
             external.SetReportDetails(result.Details);
             external.SetImage(homePageUrl.Substring(0, homePageUrl.LastIndexOf('/')) + "/screenshots/" + objects[0]["name"] + "/" + step + ".png");
             external.SetTimers(elapsed.ElapsedMilliseconds, elapsed.ElapsedMilliseconds - device.ElapsedMilliseconds, device.ElapsedMilliseconds, device.ElapsedMilliseconds);
             external.AsyncCallEnded();
+        }
+
+        /// <summary>
+        /// A user action in the page (its objects from the top down, the method, the args): carried
+        /// out like a command and, while UFT records, reported as a step
+        /// </summary>
+        /// <returns>why the action could not be done, or null</returns>
+        public string userAction(string json)
+        {
+            Dictionary<string, object> action = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json);
+            List<Dictionary<string, object>> objects = ((object[])action["objects"]).Cast<Dictionary<string, object>>().ToList();
+            object[] args = (object[])action["args"];
+            try
+            {
+                Execute(objects, (string)action["method"], args);
+            }
+            catch (Exception e)
+            {
+                return e.Message;
+            }
+            if (external.IsRecording())
+            {
+                foreach (Dictionary<string, object> obj in objects)
+                {
+                    external.RecordObjectInit((string)obj["type"], (string)obj["name"]);
+                    foreach (Dictionary<string, object> property in (object[])obj["properties"])
+                    {
+                        external.RecordObjectProperty((string)property["Name"], (string)property["Value"]);
+                    }
+                    external.RecordObject();
+                }
+                external.InitArguments(args.Length);
+                for (int i = 0; i < args.Length; i++)
+                {
+                    external.SetArgument(Convert.ToString(args[i]), TypeName(args[i]), i);
+                }
+                external.Record((string)action["method"]);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// A comment that the user adds while UFT records
+        /// </summary>
+        public void userComment(string text)
+        {
+            if (external.IsRecording())
+            {
+                external.RecordLine("' " + text);
+            }
+        }
+
+        private static string TypeName(object value)
+        {
+            return value is bool ? "Boolean" : value is int ? "Integer" : value is string ? "String" : "";
         }
 
         private Result Execute(List<Dictionary<string, object>> objects, string method, object[] args)

@@ -82,7 +82,7 @@ namespace WebControlLib
 
             _src.AppendLine("[ComVisible(true)]");
             _src.AppendLine("[ClassInterface(ClassInterfaceType.None)]");
-            _src.AppendLine("public class " + _TargetType_Name + ": DispatchWrapper, ITemp" );
+            _src.AppendLine("public class " + _TargetType_Name + ": " + typeof(DispatchWrapper).FullName + ", ITemp" );
             _src.AppendLine("{");
 
             _src.indent++;
@@ -102,7 +102,8 @@ namespace WebControlLib
             _src.indent--;
             _src.AppendLine("}");
             _src.indent--;
-            _src.AppendLine("}");
+            if (_namespace != null && _namespace.Length > 0)
+                _src.AppendLine("}");
             
             return _src.ToString();
         }

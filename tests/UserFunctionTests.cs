@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -30,6 +31,14 @@ namespace WebControlLib.Tests
             string added = File.ReadAllText(controller.Logger.FilePath).Substring((int)before);
             Assert.Contains("There were 5 error while compiling class UserFunctions", added);
             Assert.Contains("First error: ", added);
+        }
+
+        [Fact]
+        public void SourceWithoutANamespaceCompiles()
+        {
+            ReplaySrcGen generator = new ReplaySrcGen(new List<ReplayMethodInfo>(), "UserFunctions", typeof(Controller).Assembly, null, new Logger(Path.GetTempFileName(), false));
+            generator.CreateSrc();
+            Assert.True(typeof(DispatchWrapper).IsAssignableFrom(generator.Compile().GetType("UserFunctions")));
         }
     }
 }

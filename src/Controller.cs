@@ -40,7 +40,7 @@ namespace WebControlLib
             if (addPublic)
                 _src.Append("public ");
             _src.Append("void ");
-            _src.Append(info.MethodName);
+            _src.Append("@" + info.MethodName); // @ lets a C# keyword be a name
             _src.Append("(");
             int num_args = info.ArgTypes.Length;
 
@@ -48,7 +48,7 @@ namespace WebControlLib
             {
                 _src.Append(info.ArgTypes[i].ToString());
                 _src.Append(" ");
-                _src.Append(info.ArgNames[i]);
+                _src.Append("@" + info.ArgNames[i]);
                 if(i < (num_args-1))
                     _src.Append(",");
             }

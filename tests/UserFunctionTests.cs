@@ -34,6 +34,18 @@ namespace WebControlLib.Tests
         }
 
         [Fact]
+        public void FunctionAndArgumentNamedLikeCSharpKeywordsCompile()
+        {
+            Controller controller = new Host(false).Controller;
+            ScriptFunctions external = new ScriptFunctions(controller);
+            external.InitUserFunctions();
+            external.AddUserFunction("lock", 1);
+            external.AddUserFunctionArgument("params", "String");
+            external.GenerateUserFunctions();
+            Assert.Equal("params", controller.userFunctionsType.GetMethod("lock").GetParameters()[0].Name);
+        }
+
+        [Fact]
         public void SourceWithoutANamespaceCompiles()
         {
             ReplaySrcGen generator = new ReplaySrcGen(new List<ReplayMethodInfo>(), "UserFunctions", typeof(Controller).Assembly, null, new Logger(Path.GetTempFileName(), false));

@@ -502,7 +502,7 @@ namespace WebControlLib
             _sb = new StringBuilder();
         }
 
-        internal string ToString()
+        public override string ToString()
         {
             return _sb.ToString();
         }

@@ -1081,10 +1081,10 @@ namespace WebControlLib
             }
 
             System.Web.Script.Serialization.JavaScriptSerializer ser = new System.Web.Script.Serialization.JavaScriptSerializer();
-            List<Object> ret = ser.Deserialize<System.Collections.Generic.List<Object>>(response);
+            List<Object> ret = ser.Deserialize<List<Object>>(response);
             foreach (var element in ret)
             {
-                System.Collections.Generic.Dictionary<string, Object> props = (System.Collections.Generic.Dictionary<string, Object>)element;
+                Dictionary<string, Object> props = (Dictionary<string, Object>)element;
                 if(props.ContainsKey("value"))
                 {
                     childIdentifier = props["value"].ToString();
@@ -1231,7 +1231,7 @@ namespace WebControlLib
             {
                 AddProperty(properties, ROOT_BY_PROPERTY, rootBy);
             }
-            return ((IEnumerator<Property>)properties.GetEnumerator());
+            return properties.GetEnumerator();
         }
 
         private void addCommonProperties(List<Property> properties)

@@ -17,7 +17,7 @@ namespace WebControlLib
         private string _TargetType_Full_Name;
         private string _TargetType_Name;
         private string _namespace = null;
-        private string AssembyName = "PMDynamicClass.dll";
+        private string AssemblyName = "PMDynamicClass.dll";
         private Assembly _refAsm;
         private Logger _logger;
         public ReplaySrcGen(List<ReplayMethodInfo> ReplayMethods, string TargetTypeName, Assembly ref_asm, string __namespace, Logger logger)
@@ -33,7 +33,7 @@ namespace WebControlLib
         }
 
 
-        private void AddMethodSignatue(ReplayMethodInfo info, bool addPublic)
+        private void AddMethodSignature(ReplayMethodInfo info, bool addPublic)
         {
             _src.DoIndent();
 
@@ -75,7 +75,7 @@ namespace WebControlLib
             foreach (ReplayMethodInfo Info in _ReplayMethods)
             {
                
-                AddMethodSignatue(Info, false);
+                AddMethodSignature(Info, false);
                  _src.Append(";");
             }
             _src.AppendLine("}");
@@ -89,7 +89,7 @@ namespace WebControlLib
            
             foreach (ReplayMethodInfo Info in _ReplayMethods)
             {
-                AddMethodSignatue(Info, true);
+                AddMethodSignature(Info, true);
                 _src.Append("\n");
                 _src.AppendLine("{");
                 _src.indent++;
@@ -112,9 +112,9 @@ namespace WebControlLib
         {            
             string Src = _src.ToString();
             
-            /*Create compilation params - use the same AssembyName*/
+            /*Create compilation params - use the same AssemblyName*/
             CompilerParameters CP = new CompilerParameters();
-            CP.OutputAssembly = AssembyName;
+            CP.OutputAssembly = AssemblyName;
             CP.GenerateInMemory = true;
 
             /*Add reference path of the Assembly that contains the Class*/
